@@ -490,7 +490,7 @@ namespace NormeFen
             JournalEntry entry = Journal.NewEntry("securite");
             entry.Message = message;
             entry.Criteria = detail;
-            Journal.Append(entry);
+            Journal.Append(entry, null);
          }
          catch (Exception) { }
       }
