@@ -115,14 +115,13 @@ namespace NormeFen
          SettingsStore.FixStartupPath(Integrity.ExePath);
          Integrity.CleanLeftovers();
 
-         // Warnings added after this line (task migration) never reach StartupWarning; they only
-         // affect the local list.
+         MigrateScheduledTasks(warnings);
+
+         // Every warning, task migration included, is added before this line.
          StartupWarning = warnings.Count > 0 ? string.Join("   ", warnings.ToArray()) : null;
          // LockAfter is taken from the normalized value, so an out-of-range stored number cannot
          // give a zero or negative idle delay.
          LockAfter = TimeSpan.FromMinutes(SettingsStore.NormalizeLockMinutes(Settings.LockAfterMinutes));
-
-         MigrateScheduledTasks(warnings);
 
          // Without a public key there is nothing to encrypt with, so the vault watchers are not
          // started at all.

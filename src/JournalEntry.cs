@@ -9,7 +9,7 @@ namespace NormeFen
     public sealed class JournalEntry
     {
         [DataMember(Order = 1)] public string Id;
-        [DataMember(Order = 2)] public string Kind;                 // « purge », « securite »
+        [DataMember(Order = 2)] public string Kind { get; set; }    // « purge », « securite » ; propriétés : liées par la liste
         [DataMember(Order = 3)] public string Utc;
         [DataMember(Order = 4)] public string User;
         [DataMember(Order = 5)] public string Machine;
@@ -18,7 +18,7 @@ namespace NormeFen
         [DataMember(Order = 8)] public string Purpose;
         [DataMember(Order = 9)] public string Root;
         [DataMember(Order = 10)] public string Criteria;
-        [DataMember(Order = 11)] public string Method;
+        [DataMember(Order = 11)] public string Method { get; set; }
         [DataMember(Order = 12)] public int Files;
         [DataMember(Order = 13)] public int Dirs;
         [DataMember(Order = 14)] public long Bytes;
@@ -38,8 +38,8 @@ namespace NormeFen
             get
             {
                 DateTime d;
-                return DateTime.TryParse(Utc, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out d)
-                    ? DateTime.SpecifyKind(d, DateTimeKind.Utc).ToLocalTime() : DateTime.MinValue;
+                return DateTime.TryParse(Utc, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out d)
+                    ? d.ToLocalTime() : DateTime.MinValue;
             }
         }
 

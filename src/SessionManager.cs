@@ -214,16 +214,10 @@ namespace NormeFen
         private void Reencrypt(string copy, string myvPath)
         {
             string temp = myvPath + "." + Hex.Of(Secrets.Random(6)) + Myv.Extension;
+            using (FileStream input = new FileStream(copy, FileMode.Open, FileAccess.Read, FileShare.None))
+                VaultManager.Write(input, temp, keys);
             try
             {
-                using (FileStream input = new FileStream(copy, FileMode.Open, FileAccess.Read, FileShare.None))
-                using (FileStream output = new FileStream(temp, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
-                {
-                    byte[] fileKey = Myv.Encrypt(input, output, keys);
-                    output.Flush(true);
-                    string error = Myv.VerifyWritten(output, fileKey);
-                    if (error != null) throw new IOException("Vérification du fichier chiffré : " + error + ".");
-                }
                 if (File.Exists(myvPath)) File.Replace(temp, myvPath, null);
                 else File.Move(temp, myvPath);
             }

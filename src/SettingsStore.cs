@@ -69,6 +69,8 @@ namespace NormeFen
         /// <summary>Toujours l'un des choix : une valeur enregistrée nulle, négative ou inconnue ne donne jamais un délai nul.</summary>
         public static int NormalizeLockMinutes(int minutes)
         {
+            // 0 : valeur absente d'un ancien fichier de réglages.
+            if (minutes <= 0) return 15;
             int best = LockChoices[0];
             foreach (int choice in LockChoices)
                 if (choice <= minutes) best = choice;

@@ -147,7 +147,7 @@ namespace NormeFen
         }
 
         /// <summary>Écrit le .myv puis le relit entier : un fichier mal écrit est retiré et l'original reste.</summary>
-        private static void Write(Stream input, string target, VaultKeys keys)
+        internal static void Write(Stream input, string target, VaultKeys keys)
         {
             try
             {
@@ -173,7 +173,7 @@ namespace NormeFen
         }
 
         /// <summary>« nom.ext.myv », ou « nom (2).ext.myv »… quand il est pris.</summary>
-        internal static string FreeName(string dir, string name)
+        private static string FreeName(string dir, string name)
         {
             string target = Path.Combine(dir, name + Myv.Extension);
             for (int i = 2; File.Exists(target); i++)
