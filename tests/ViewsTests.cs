@@ -75,7 +75,7 @@ namespace NormeFen.Tests
             HashSet<string> keys = new HashSet<string>(Resource("Theme.xaml").Descendants()
                 .Select(e => e.Attribute(X + "Key")).Where(k => k != null).Select(k => k.Value));
             string[] lookedUp = { "Violet", "LilacSoft", "Pale2", "Muted", "Warning", "Success", "Danger", "BtnPrimary", "BtnDanger" };
-            Assert.Empty(lookedUp.Where(k => !keys.Contains(k)));
+            Assert.All(lookedUp, k => Assert.Contains(k, keys));
 
             XDocument window = Resource("MainWindow.xaml");
             keys.UnionWith(window.Descendants().Select(e => e.Attribute(X + "Key")).Where(k => k != null).Select(k => k.Value));
