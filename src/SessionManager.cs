@@ -17,6 +17,8 @@ namespace NormeFen
         internal string MyvPath;
         internal string CopyPath;
         internal string Hash;
+        internal DateTime OpenedUtc;
+        internal bool Held;
         internal bool Reported;
     }
 
@@ -34,6 +36,7 @@ namespace NormeFen
         public List<OpenSession> Sessions { get; private set; }
 
         private const string SourceFile = ".source";
+        private static readonly TimeSpan TakeDelay = TimeSpan.FromMinutes(1);
         private static readonly string[] Programs =
         {
             ".exe", ".com", ".scr", ".pif", ".cpl", ".msi", ".msp", ".dll", ".msc", ".bat", ".cmd", ".ps1", ".psm1",
@@ -78,7 +81,7 @@ namespace NormeFen
                 {
                     string dir = Path.Combine(root, Hex.Of(Secrets.Random(8)));
                     Directory.CreateDirectory(dir);
-                    session = new OpenSession { Name = name, MyvPath = myvPath, CopyPath = Path.Combine(dir, name) };
+                    session = new OpenSession { Name = name, MyvPath = myvPath, CopyPath = Path.Combine(dir, name), OpenedUtc = DateTime.UtcNow };
                     try
                     {
                         using (FileStream input = new FileStream(myvPath, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -102,7 +105,7 @@ namespace NormeFen
             }
             catch (Exception)
             {
-                TryClose(session);
+                TryClose(session, false);
                 throw;
             }
         }
@@ -120,10 +123,13 @@ namespace NormeFen
             return null;
         }
 
-        /// <summary>Referme maintenant : lève tant que l'application tient encore la copie.</summary>
+        /// <summary>
+        /// Referme maintenant (force : sans laisser à l'application le temps de prendre la copie) ; lève tant
+        /// que l'application tient encore la copie.
+        /// </summary>
         public void Close(OpenSession session, bool force)
         {
-            if (!TryClose(session))
+            if (!TryClose(session, !force))
                 throw new InvalidOperationException("« " + session.Name + " » est encore ouvert dans son application. "
                     + "Fermez-le : il sera alors rechiffré et sa copie de travail effacée.");
         }
@@ -133,7 +139,7 @@ namespace NormeFen
         {
             int open = 0;
             foreach (OpenSession session in Sessions)
-                if (!TryClose(session)) open++;
+                if (!TryClose(session, false)) open++;
             return open;
         }
 
@@ -143,7 +149,7 @@ namespace NormeFen
             try
             {
                 if (!recovered) { recovered = true; Recover(); }
-                foreach (OpenSession session in Sessions) TryClose(session);
+                foreach (OpenSession session in Sessions) TryClose(session, true);
             }
             finally { Monitor.Exit(timer); }
         }
@@ -172,8 +178,11 @@ namespace NormeFen
             RaiseChanged();
         }
 
-        /// <summary>Faux tant que l'application tient la copie ; un échec du rechiffrement la garde aussi.</summary>
-        private bool TryClose(OpenSession session)
+        /// <summary>
+        /// Faux tant que l'application tient la copie ; un échec du rechiffrement la garde aussi. Une fermeture
+        /// automatique laisse d'abord à l'application le temps de prendre la copie.
+        /// </summary>
+        private bool TryClose(OpenSession session, bool automatic)
         {
             bool changed;
             lock (sync)
@@ -184,7 +193,8 @@ namespace NormeFen
                     if (File.Exists(session.CopyPath))
                     {
                         try { using (new FileStream(session.CopyPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } }
-                        catch (IOException) { return false; }
+                        catch (IOException) { session.Held = true; return false; }
+                        if (automatic && !session.Held && DateTime.UtcNow - session.OpenedUtc < TakeDelay) return false;
                         changed = Secrets.Sha256File(session.CopyPath) != session.Hash;
                         if (changed) Reencrypt(session.CopyPath, session.MyvPath);
                         Eraser.WipeFile(session.CopyPath);
