@@ -13,26 +13,38 @@ namespace NormeFen
         /// <summary>Chemin complet du programme qui a lancé ce processus, ou null.</summary>
         public static string ParentImage()
         {
-            Native.PROCESS_BASIC_INFORMATION info = new Native.PROCESS_BASIC_INFORMATION();
-            int size;
             using (Process self = Process.GetCurrentProcess())
             {
-                if (Native.NtQueryInformationProcess(self.Handle, 0, ref info, Marshal.SizeOf(info), out size) != 0) return null;
+                uint parent = ParentId(self);
                 // Un parent plus récent que nous n'est pas notre parent : son numéro a été réattribué.
-                long selfStart = StartOf(self.Handle);
-                return ImageOf((uint)info.InheritedFromUniqueProcessId.ToInt64(), selfStart);
+                return parent == 0 ? null : ImageOf(parent, StartOf(self.Handle));
             }
         }
 
-        /// <summary>Vrai seulement quand le parent est l'hôte de service du Planificateur, dans le dossier système.</summary>
+        /// <summary>
+        /// Vrai seulement quand le parent est l'hôte de service du Planificateur (svchost, session 0 des services).
+        /// Il tourne en SYSTEM et un utilisateur standard ne peut pas l'ouvrir : son nom et sa session se lisent
+        /// dans la liste des processus.
+        /// </summary>
         public static bool LaunchedByScheduler()
         {
             try
             {
-                string parent = ParentImage();
-                return parent != null && PathGuard.Same(parent, Path.Combine(Environment.SystemDirectory, "svchost.exe"));
+                uint id;
+                using (Process self = Process.GetCurrentProcess()) id = ParentId(self);
+                if (id == 0) return false;
+                using (Process parent = Process.GetProcessById((int)id))
+                    return string.Equals(parent.ProcessName, "svchost", StringComparison.OrdinalIgnoreCase) && parent.SessionId == 0;
             }
             catch (Exception) { return false; }
+        }
+
+        private static uint ParentId(Process self)
+        {
+            Native.PROCESS_BASIC_INFORMATION info = new Native.PROCESS_BASIC_INFORMATION();
+            int size;
+            if (Native.NtQueryInformationProcess(self.Handle, 0, ref info, Marshal.SizeOf(info), out size) != 0) return 0;
+            return (uint)info.InheritedFromUniqueProcessId.ToInt64();
         }
 
         public static string PipeServerImage(SafePipeHandle pipe)

@@ -49,9 +49,10 @@ namespace NormeFen
             HashSet<string> touched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (PlanItem item in items)
             {
+                // Entre deux éléments seulement : l'élément en cours (un dossier entier) va jusqu'au bout.
+                if (token.IsCancellationRequested) { res.Canceled = true; return res; }
                 foreach (FileEntry file in item.Files)
                 {
-                    if (token.IsCancellationRequested) { res.Canceled = true; return res; }
                     try
                     {
                         if (Unchanged(file, plan.Root))

@@ -142,13 +142,14 @@ namespace NormeFen
             copy.ScheduleEnabled = false;
             copy.LastRunUtc = null;
             copy.LastRunSummary = null;
-            string baseName = rule.Name + " (copie)";
-            string name = baseName; int i = 2;
-            // Example: "A (copie)" taken, then "A (copie) 2", "A (copie) 3"...
-            while (shell.Settings.Rules.Any(r => string.Equals(r.Name, name, StringComparison.CurrentCultureIgnoreCase)))
-                name = baseName + " " + (i++);
-            // Truncating to 80 characters can make the name collide with an existing one again.
-            if (name.Length > 80) name = name.Substring(0, 80);
+            string name = null;
+            // Example: "A (copie)" taken, then "A (copie) 2", "A (copie) 3"... The base name is shortened first,
+            // so the whole name fits in 80 characters and is checked as it will be saved.
+            for (int i = 1; name == null || shell.Settings.Rules.Any(r => string.Equals(r.Name, name, StringComparison.CurrentCultureIgnoreCase)); i++)
+            {
+                string suffix = i == 1 ? " (copie)" : " (copie) " + i;
+                name = rule.Name.Substring(0, Math.Min(rule.Name.Length, RuleValidator.MaxNameLength - suffix.Length)) + suffix;
+            }
             copy.Name = name;
             shell.Settings.Rules.Add(copy);
             shell.SaveSettings();

@@ -16,13 +16,17 @@ namespace NormeFen
             if (root == null) return "Dossier refusé, rien n'a été effacé : " + error;
 
             Plan plan = Scanner.Scan(rule, root, null, CancellationToken.None);
-            // Au-delà du plafond, les éléments restants attendent la prochaine exécution.
+            // Un élément qui ne tient plus sous le plafond attend une prochaine exécution, et la suite continue
+            // avec ceux qui tiennent ; un dossier plus gros que le plafond n'est jamais effacé en partie.
             int planned = 0;
             bool capped = false;
+            List<string> tooBig = new List<string>();
             foreach (PlanItem item in plan.Items)
             {
-                if (capped || planned + item.Files.Count > rule.MaxFilesPerRun) { item.Include = false; capped = true; }
-                else planned += item.Files.Count;
+                if (planned + item.Files.Count <= rule.MaxFilesPerRun) { planned += item.Files.Count; continue; }
+                item.Include = false;
+                if (item.Files.Count > rule.MaxFilesPerRun) tooBig.Add("« " + item.RelativePath + " »");
+                else capped = true;
             }
             ExecutionResult res = Eraser.Execute(plan, rule.Method, null, CancellationToken.None);
 
@@ -45,6 +49,9 @@ namespace NormeFen
             if (res.Failed > 0) summary.Append(", " + Fmt.Count(res.Failed) + " échec(s)");
             if (res.Changed > 0) summary.Append(", " + Fmt.Count(res.Changed) + " modifié(s) depuis l'analyse, conservé(s)");
             if (capped) summary.Append(" ; plafond de " + Fmt.Count(rule.MaxFilesPerRun) + " fichiers atteint, la suite à la prochaine exécution");
+            if (tooBig.Count > 0)
+                summary.Append(" ; " + string.Join(", ", tooBig) + " non effacé(s) : le plafond de " + Fmt.Count(rule.MaxFilesPerRun)
+                    + " fichiers est inférieur à son nombre de fichiers");
             return summary.Append('.').ToString();
         }
     }

@@ -76,12 +76,16 @@ namespace NormeFen
             return moved;
         }
 
-        /// <summary>Le nom de la règle, lisible, sans les caractères qu'un nom de tâche refuse.</summary>
+        /// <summary>
+        /// Le nom de la règle, lisible, sans les caractères qu'un nom de tâche refuse ni ceux que la page de code
+        /// OEM de la console ne porte pas : Query relit ainsi le nom tel qu'il a été écrit.
+        /// </summary>
         private static string TaskName(string ruleName)
         {
             StringBuilder sb = new StringBuilder();
+            Encoding oem = Oem;
             foreach (char c in ruleName ?? "")
-                sb.Append(char.IsControl(c) || "\\/:*?\"<>|%".IndexOf(c) >= 0 ? '_' : c);
+                sb.Append(char.IsControl(c) || "\\/:*?\"<>|%".IndexOf(c) >= 0 || oem.GetString(oem.GetBytes(new[] { c })) != c.ToString() ? '_' : c);
             string name = sb.ToString().Trim().TrimEnd('.');
             return name.Length == 0 ? "Règle" : name;
         }
@@ -103,10 +107,12 @@ namespace NormeFen
             return rows;
         }
 
+        private static Encoding Oem { get { return Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage); } }
+
         /// <summary>Lance schtasks.exe du dossier système ; un échec lève son propre message.</summary>
         private static string Run(string arguments)
         {
-            Encoding oem = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+            Encoding oem = Oem;
             ProcessStartInfo start = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "schtasks.exe"), arguments)
             {
                 UseShellExecute = false,

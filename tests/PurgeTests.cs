@@ -73,7 +73,7 @@ namespace NormeFen.Tests
                 File.AppendAllText(changed, " modifié");
                 plan.Items.First(i => i.FullPath == unticked).Include = false;
                 List<ExecProgress> reports = new List<ExecProgress>();
-                ExecutionResult res = Eraser.Execute(plan, EraseMethod.Permanent, new Recorder(reports), CancellationToken.None);
+                ExecutionResult res = Eraser.Execute(plan, EraseMethod.Permanent, new Recorder(reports.Add), CancellationToken.None);
 
                 Assert.True(File.Exists(changed));
                 Assert.True(File.Exists(unticked));
@@ -145,15 +145,49 @@ namespace NormeFen.Tests
         }
 
         [Fact]
-        public void Cancellation_StopsTheRun()
+        public void Cancellation_FinishesTheFolderInProgress_KeepsTheNextItem()
         {
             using (TempDir dir = new TempDir())
             {
-                string file = Old(Path.Combine(dir.Path, "a.txt"));
-                Plan plan = Scan(Rule(dir.Path, "*", 1));
-                ExecutionResult res = Eraser.Execute(plan, EraseMethod.Permanent, null, new CancellationToken(true));
-                Assert.True(res.Canceled);
-                Assert.True(File.Exists(file));
+                Old(Path.Combine(dir.Path, "a", "1.txt"));
+                Old(Path.Combine(dir.Path, "a", "2.txt"));
+                Old(Path.Combine(dir.Path, "a", "3.txt"));
+                string next = Old(Path.Combine(dir.Path, "b", "1.txt"));
+                PurgeRule rule = Rule(dir.Path, "*", 1);
+                rule.Scope = Scope.InactiveFolders;
+                using (CancellationTokenSource stop = new CancellationTokenSource())
+                {
+                    // Arrêt demandé dès le premier fichier du dossier « a ».
+                    ExecutionResult res = Eraser.Execute(Scan(rule), EraseMethod.Permanent, new Recorder(p => stop.Cancel()), stop.Token);
+                    Assert.True(res.Canceled);
+                    Assert.False(Directory.Exists(Path.Combine(dir.Path, "a")));
+                    Assert.Equal(3, res.FilesDeleted);
+                    Assert.True(File.Exists(next));
+                }
+            }
+        }
+
+        [Fact]
+        public void ScheduledRun_FolderLargerThanCap_IsKeptWholeAndNamed_NextFolderErased()
+        {
+            using (TempDir dir = new TempDir())
+            {
+                string root = Path.Combine(dir.Path, "clients");
+                for (int i = 0; i < 3; i++) Old(Path.Combine(root, "a", i + ".pdf"));
+                Old(Path.Combine(root, "b", "0.pdf"));
+                PurgeRule rule = Rule(root, "*", 1);
+                rule.Id = PurgeRule.NewId();
+                rule.Scope = Scope.InactiveFolders;
+                rule.ScheduleEnabled = true;
+                rule.MaxFilesPerRun = 2;
+                rule.Method = EraseMethod.Permanent;
+
+                string summary = ScheduledRunner.Run(rule, new Journal(Path.Combine(dir.Path, "journal")));
+
+                Assert.False(Directory.Exists(Path.Combine(root, "b")));
+                Assert.Equal(3, Directory.GetFiles(Path.Combine(root, "a")).Length);
+                Assert.Contains("« a »", summary);
+                Assert.DoesNotContain("prochaine exécution", summary);
             }
         }
 
@@ -187,11 +221,12 @@ namespace NormeFen.Tests
             }
         }
 
+        // Appelé dans le fil de l'effacement, contrairement à Progress<T>.
         sealed class Recorder : IProgress<ExecProgress>
         {
-            readonly List<ExecProgress> list;
-            public Recorder(List<ExecProgress> list) { this.list = list; }
-            public void Report(ExecProgress value) { list.Add(value); }
+            readonly Action<ExecProgress> report;
+            public Recorder(Action<ExecProgress> report) { this.report = report; }
+            public void Report(ExecProgress value) { report(value); }
         }
     }
 }

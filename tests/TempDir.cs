@@ -1,5 +1,10 @@
 using System;
 using System.IO;
+using Xunit;
+
+// Sous Mono, le premier usage de DPAPI crée la clé de protection de l'utilisateur : des classes de tests en
+// parallèle la créeraient deux fois, et l'une ne relirait plus ce qu'elle vient de protéger.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace NormeFen.Tests
 {

@@ -32,18 +32,19 @@ namespace NormeFen.Tests
         }
 
         [Fact]
-        public void Register_Rename_Remove()
+        public void Register_Rename_Remove_WithCharactersOutsideTheConsoleCodePage()
         {
             PurgeRule rule = Scheduled("CV candidats: > 2 ans");
             WinTasks.Register(rule, "/opt/Oblivio.exe");
             Assert.True(WinTasks.HasTaskFor(rule.Id));
             Assert.False(WinTasks.HasTaskFor(PurgeRule.NewId()));
 
-            rule.Name = "CV refusés";
+            // ’ et – sortent de la page de code OEM : le nom relu par Query doit rester celui de la tâche.
+            rule.Name = "CV refusés – l’an dernier";
             rule.Frequency = Frequency.Monthly;
             WinTasks.Register(rule, "/opt/Oblivio.exe");
             Assert.Single(Directory.GetFiles(store.Path));
-            Assert.Contains("\\Oblivio\\CV refusés", File.ReadAllText(Directory.GetFiles(store.Path)[0]));
+            Assert.Contains("\\Oblivio\\CV refusés _ l_an dernier", File.ReadAllText(Directory.GetFiles(store.Path)[0]));
 
             WinTasks.RemoveById(rule.Id);
             Assert.False(WinTasks.HasTaskFor(rule.Id));
