@@ -224,8 +224,8 @@ namespace NormeFen
             return verifyError ?? "";
          try
          {
-            // The unlocked instance is disposed right after AdoptPrivate copies its key references
-            // into Keys; Lock clears only the reference, not the adopted array.
+            // The unlocked instance is disposed right after AdoptPrivate; Keys keeps its own copy of
+            // the legacy key, which that Lock does not clear.
             using (VaultKeys priv = VaultKey.Unlock())
                Keys.AdoptPrivate(priv);
             lastVaultUse = DateTime.UtcNow;

@@ -667,12 +667,19 @@ namespace NormeFen
         private bool SaveRecoveryFile()
         {
             if (!shell.HasVault || recoveryCode == null) return false;
-            // Writing the recovery file needs an unlocked vault; after access is granted it
-            // retries and updates both dialogs' labels.
+            // Writing the recovery file needs an unlocked vault. The access dialog replaces the one
+            // the save came from: once access is granted, that dialog is shown again as it was, then
+            // the save retries and updates both dialogs' labels.
             if (!shell.IsUnlocked)
             {
+                Border from = currentDialog;
+                Action fromCancel = dialogCancel;
                 // Confirme l'identité avant d'écrire un fichier de secours.
-                RequestAccess(delegate () { if (SaveRecoveryFile()) { RcSaveLabel.Text = "Fichier de secours enregistré"; ObSaveLabel.Text = "Fichier de secours enregistré"; } }, false);
+                RequestAccess(delegate ()
+                {
+                    if (from != null) ShowDialog(from, fromCancel);
+                    if (SaveRecoveryFile()) { RcSaveLabel.Text = "Fichier de secours enregistré"; ObSaveLabel.Text = "Fichier de secours enregistré"; }
+                }, false);
                 return false;
             }
             SaveFileDialog dlg = new SaveFileDialog
@@ -746,9 +753,10 @@ namespace NormeFen
                 }
                 catch (Exception error) { ShowMessage("Restauration impossible", error.Message, MsgKind.Error); }
             };
-            // Confirmation seulement si la clé restaurée diffère de la clé active.
-            bool replacing = shell.HasVault && restored.PublicXml != null
-                && Hex.Of(VaultKey.KeyId(shell.Keys.PublicXml)) != Hex.Of(VaultKey.KeyId(restored.PublicXml));
+            // Confirmation seulement si la clé restaurée diffère de la clé active ; un fichier au format 1
+            // (sans paire) installe toujours une paire nouvelle, donc différente.
+            bool replacing = shell.HasVault && (restored.PublicXml == null
+                || Hex.Of(VaultKey.KeyId(shell.Keys.PublicXml)) != Hex.Of(VaultKey.KeyId(restored.PublicXml)));
             if (replacing)
                 Ask("Remplacer la clé active ?",
                     "Les documents chiffrés avec la clé actuelle ne pourront plus être ouverts sur ce compte, " +

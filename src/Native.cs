@@ -91,6 +91,7 @@ namespace NormeFen
         }
 
         public const int ERROR_CANCELLED = 1223;
+        public const uint CRED_PACK_PROTECTED_CREDENTIALS = 0x1;
         public const uint CREDUIWIN_ENUMERATE_CURRENT_USER = 0x200;
         public const int LOGON32_LOGON_INTERACTIVE = 2;
         public const int LOGON32_PROVIDER_DEFAULT = 0;

@@ -45,7 +45,8 @@ namespace NormeFen
          // replaced by the unlocked one.
          if (PublicXml == null) PublicXml = source.PublicXml;
          PrivateXml = source.PrivateXml;
-         LegacyMaster = source.LegacyMaster;
+         // Its own copy: disposing the source zeroes the source's array.
+         LegacyMaster = source.LegacyMaster != null ? (byte[])source.LegacyMaster.Clone() : null;
       }
 
       public void Lock()

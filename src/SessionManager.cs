@@ -158,23 +158,28 @@ namespace NormeFen
         private void Recover()
         {
             List<OpenSession> found = new List<OpenSession>();
-            foreach (string dir in Directory.GetDirectories(root))
+            // Sous le verrou : les copies que cette exécution a ouvertes, ou ouvre en ce moment, ne sont ni reprises ni effacées.
+            lock (sync)
             {
-                try
+                foreach (string dir in Directory.GetDirectories(root))
                 {
-                    string[] source = File.ReadAllText(Path.Combine(dir, SourceFile), Encoding.UTF8).Split('\n');
-                    string copy = Path.Combine(dir, Myv.OriginalName(source[0]));
-                    if (source.Length == 2 && File.Exists(copy))
+                    if (Sessions.Exists(s => PathGuard.Same(Path.GetDirectoryName(s.CopyPath), dir))) continue;
+                    try
                     {
-                        found.Add(new OpenSession { Name = Path.GetFileName(copy), MyvPath = source[0], CopyPath = copy, Hash = source[1] });
-                        continue;
+                        string[] source = File.ReadAllText(Path.Combine(dir, SourceFile), Encoding.UTF8).Split('\n');
+                        string copy = Path.Combine(dir, Myv.OriginalName(source[0]));
+                        if (source.Length == 2 && File.Exists(copy))
+                        {
+                            found.Add(new OpenSession { Name = Path.GetFileName(copy), MyvPath = source[0], CopyPath = copy, Hash = source[1] });
+                            continue;
+                        }
                     }
+                    catch (Exception) { }
+                    Discard(dir);
                 }
-                catch (Exception) { }
-                Discard(dir);
+                if (found.Count == 0) return;
+                Sessions = new List<OpenSession>(found.Concat(Sessions));
             }
-            if (found.Count == 0) return;
-            lock (sync) Sessions = new List<OpenSession>(found.Concat(Sessions));
             RaiseChanged();
         }
 

@@ -21,10 +21,12 @@ namespace NormeFen
         private readonly VaultKeys keys;
         private readonly object sync = new object();
         private readonly object sweeping = new object();
-        private readonly List<FileSystemWatcher> watchers = new List<FileSystemWatcher>();
+        private readonly Dictionary<string, FileSystemWatcher> watchers = new Dictionary<string, FileSystemWatcher>(StringComparer.OrdinalIgnoreCase);
         // Échecs déjà signalés (chemin et date d'écriture) : retentés seulement si le fichier change.
         private readonly HashSet<string> reported = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly Timer timer;
+        // Tant qu'un coffre n'a pas de surveillance vivante (lecteur amovible ou réseau absent), il est recherché à nouveau.
+        private readonly Timer recheck;
         private List<string> roots = new List<string>();
         private bool disposed;
 
@@ -32,6 +34,7 @@ namespace NormeFen
         {
             this.keys = keys;
             timer = new Timer(_ => Sweep(), null, Timeout.Infinite, Timeout.Infinite);
+            recheck = new Timer(_ => Watch(), null, Timeout.Infinite, Timeout.Infinite);
         }
 
         public void SetVaults(List<string> paths)
@@ -39,27 +42,57 @@ namespace NormeFen
             lock (sync)
             {
                 if (disposed) return;
-                foreach (FileSystemWatcher w in watchers) w.Dispose();
+                foreach (FileSystemWatcher w in watchers.Values) w.Dispose();
                 watchers.Clear();
                 roots = new List<string>(paths);
+            }
+            Watch();
+        }
+
+        /// <summary>Surveille chaque coffre présent qui n'a pas de surveillance vivante ; tant qu'il en manque, revient plus tard.</summary>
+        private void Watch()
+        {
+            bool missing = false, added = false;
+            lock (sync)
+            {
+                if (disposed) return;
                 foreach (string path in roots)
                 {
-                    if (!Directory.Exists(path)) continue;
-                    FileSystemWatcher watcher = new FileSystemWatcher(path)
+                    FileSystemWatcher live;
+                    if (watchers.TryGetValue(path, out live))
                     {
-                        IncludeSubdirectories = true,
-                        NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.Size
-                    };
-                    watcher.Created += (s, e) => Schedule(SettleMs);
-                    watcher.Changed += (s, e) => Schedule(SettleMs);
-                    watcher.Renamed += (s, e) => Schedule(SettleMs);
-                    watcher.Error += (s, e) => Schedule(SettleMs);
-                    watcher.EnableRaisingEvents = true;
-                    watchers.Add(watcher);
+                        // Après une erreur (lecteur retiré), la surveillance s'arrête d'elle-même : elle est refaite.
+                        if (live.EnableRaisingEvents) continue;
+                        live.Dispose();
+                        watchers.Remove(path);
+                    }
+                    if (!Directory.Exists(path)) { missing = true; continue; }
+                    FileSystemWatcher watcher = new FileSystemWatcher();
+                    try
+                    {
+                        watcher.Path = path;
+                        watcher.IncludeSubdirectories = true;
+                        watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.Size;
+                        watcher.Created += (s, e) => Schedule(SettleMs);
+                        watcher.Changed += (s, e) => Schedule(SettleMs);
+                        watcher.Renamed += (s, e) => Schedule(SettleMs);
+                        watcher.Error += (s, e) => { Schedule(SettleMs); lock (sync) { if (!disposed) recheck.Change(RetryMs, Timeout.Infinite); } };
+                        watcher.EnableRaisingEvents = true;
+                    }
+                    catch (Exception)
+                    {
+                        // Le dossier a disparu entre-temps : il sera recherché à nouveau.
+                        watcher.Dispose();
+                        missing = true;
+                        continue;
+                    }
+                    watchers[path] = watcher;
+                    added = true;
                 }
+                recheck.Change(missing ? RetryMs : Timeout.Infinite, Timeout.Infinite);
             }
-            // Les documents déjà présents sont chiffrés dès le départ.
-            Schedule(0);
+            // Les documents déjà présents sont chiffrés dès que le coffre est surveillé.
+            if (added) Schedule(0);
         }
 
         private void Schedule(int delay)
@@ -211,9 +244,10 @@ namespace NormeFen
             {
                 if (disposed) return;
                 disposed = true;
-                foreach (FileSystemWatcher w in watchers) w.Dispose();
+                foreach (FileSystemWatcher w in watchers.Values) w.Dispose();
                 watchers.Clear();
                 timer.Dispose();
+                recheck.Dispose();
             }
         }
     }

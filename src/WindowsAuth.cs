@@ -36,7 +36,8 @@ namespace NormeFen
             try
             {
                 int userSize = user.Capacity, domainSize = domain.Capacity, passwordSize = password.Capacity;
-                if (!Native.CredUnPackAuthenticationBuffer(0, buffer, size, user, ref userSize, domain, ref domainSize, password, ref passwordSize))
+                // Le mot de passe peut arriver sous forme protégée : ce drapeau le déchiffre pour LogonUser.
+                if (!Native.CredUnPackAuthenticationBuffer(Native.CRED_PACK_PROTECTED_CREDENTIALS, buffer, size, user, ref userSize, domain, ref domainSize, password, ref passwordSize))
                 {
                     error = "Identifiants illisibles : " + Native.Describe(new Win32Exception());
                     return false;

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using System.Threading;
 using Xunit;
 
 namespace NormeFen.Tests
@@ -59,6 +61,37 @@ namespace NormeFen.Tests
 
             string wrong = (code[0] == 'A' ? "B" : "A") + code.Substring(1);
             Assert.Throws<CryptographicException>(() => VaultKey.ImportRecovery(file, wrong));
+        }
+
+        [Fact]
+        public void Unlock_KeepsTheLegacyKey_ForOldFilesAndTheRecoveryFile()
+        {
+            byte[] legacy = Secrets.Random(32);
+            VaultKeys keys = new VaultKeys("<RSAKeyValue>public</RSAKeyValue>", null, null);
+            // Comme AppShell.UnlockWithWindows : l'instance déverrouillée est libérée aussitôt adoptée.
+            using (VaultKeys unlocked = new VaultKeys(keys.PublicXml, "<RSAKeyValue>private</RSAKeyValue>", (byte[])legacy.Clone()))
+                keys.AdoptPrivate(unlocked);
+
+            string code = VaultKey.NewRecoveryCode();
+            Assert.Equal(legacy, VaultKey.ImportRecovery(VaultKey.ExportRecovery(keys, code), code).LegacyMaster);
+        }
+
+        [Fact]
+        public void VaultMissingAtStart_IsWatchedAndSweptOnceItAppears()
+        {
+            using (TempDir dir = new TempDir())
+            using (VaultManager vaults = new VaultManager(new VaultKeys("<RSAKeyValue>public</RSAKeyValue>", null, null)))
+            using (ManualResetEventSlim seen = new ManualResetEventSlim())
+            {
+                string vault = Path.Combine(dir.Path, "Coffre");
+                vaults.Log += m => { if (m.Contains("arrivé.txt")) seen.Set(); };
+                vaults.SetVaults(new List<string> { vault });
+                Thread.Sleep(1000);
+                Directory.CreateDirectory(vault);
+                File.WriteAllText(Path.Combine(vault, "arrivé.txt"), "x");
+                // Le chiffrement (RSACng) ne tourne pas ici : son échec signalé dit que le document a été trouvé.
+                Assert.True(seen.Wait(20000));
+            }
         }
     }
 }
