@@ -158,28 +158,29 @@ namespace NormeFen
         private void Recover()
         {
             List<OpenSession> found = new List<OpenSession>();
-            // Sous le verrou : les copies que cette exécution a ouvertes, ou ouvre en ce moment, ne sont ni reprises ni effacées.
+            // Sous le verrou, aucune ouverture n'est en cours : un dossier qu'aucune session de cette exécution
+            // ne tient est un reste ; les copies de cette exécution ne sont ni reprises ni effacées.
+            string[] leftovers;
             lock (sync)
+                leftovers = Directory.GetDirectories(root)
+                    .Where(dir => !Sessions.Exists(s => PathGuard.Same(Path.GetDirectoryName(s.CopyPath), dir))).ToArray();
+            foreach (string dir in leftovers)
             {
-                foreach (string dir in Directory.GetDirectories(root))
+                try
                 {
-                    if (Sessions.Exists(s => PathGuard.Same(Path.GetDirectoryName(s.CopyPath), dir))) continue;
-                    try
+                    string[] source = File.ReadAllText(Path.Combine(dir, SourceFile), Encoding.UTF8).Split('\n');
+                    string copy = Path.Combine(dir, Myv.OriginalName(source[0]));
+                    if (source.Length == 2 && File.Exists(copy))
                     {
-                        string[] source = File.ReadAllText(Path.Combine(dir, SourceFile), Encoding.UTF8).Split('\n');
-                        string copy = Path.Combine(dir, Myv.OriginalName(source[0]));
-                        if (source.Length == 2 && File.Exists(copy))
-                        {
-                            found.Add(new OpenSession { Name = Path.GetFileName(copy), MyvPath = source[0], CopyPath = copy, Hash = source[1] });
-                            continue;
-                        }
+                        found.Add(new OpenSession { Name = Path.GetFileName(copy), MyvPath = source[0], CopyPath = copy, Hash = source[1] });
+                        continue;
                     }
-                    catch (Exception) { }
-                    Discard(dir);
                 }
-                if (found.Count == 0) return;
-                Sessions = new List<OpenSession>(found.Concat(Sessions));
+                catch (Exception) { }
+                Discard(dir);
             }
+            if (found.Count == 0) return;
+            lock (sync) Sessions = new List<OpenSession>(found.Concat(Sessions));
             RaiseChanged();
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 
 namespace NormeFen
@@ -52,6 +53,10 @@ namespace NormeFen
         /// <summary>Surveille chaque coffre présent qui n'a pas de surveillance vivante ; tant qu'il en manque, revient plus tard.</summary>
         private void Watch()
         {
+            List<string> current;
+            lock (sync) { if (disposed) return; current = roots; }
+            // Hors du verrou : un lecteur réseau absent peut faire attendre longtemps, et SetVaults ou Schedule avec lui.
+            HashSet<string> present = new HashSet<string>(current.Where(Directory.Exists), StringComparer.OrdinalIgnoreCase);
             bool missing = false, added = false;
             lock (sync)
             {
@@ -66,7 +71,7 @@ namespace NormeFen
                         live.Dispose();
                         watchers.Remove(path);
                     }
-                    if (!Directory.Exists(path)) { missing = true; continue; }
+                    if (!present.Contains(path)) { missing = true; continue; }
                     FileSystemWatcher watcher = new FileSystemWatcher();
                     try
                     {
