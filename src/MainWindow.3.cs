@@ -111,11 +111,14 @@ namespace NormeFen
 
         /// <summary>
         /// loadingRule silences the field handlers while ApplyRule fills the form, which would
-        /// otherwise toast once per field.
+        /// otherwise toast once per field. A scan still running was started with the old
+        /// parameters, so it is cancelled and its plan never shown.
         /// </summary>
         private void Invalidate()
         {
-            if (loadingRule || plan == null) return;
+            if (loadingRule) return;
+            if (scanCts != null) scanCts.Cancel();
+            if (plan == null) return;
             plan = null;
             ResetPreview();
             Toast("Paramètres modifiés : relancez l'analyse");
@@ -196,7 +199,8 @@ namespace NormeFen
             }
             finally { loadingRule = false; }
             // Done after the try, because Invalidate is muted while loadingRule is set and would
-            // not drop the plan.
+            // neither drop the plan nor cancel a running scan.
+            if (scanCts != null) scanCts.Cancel();
             plan = null;
             RootError.Visibility = System.Windows.Visibility.Collapsed;
             ResetPreview();
@@ -384,6 +388,8 @@ namespace NormeFen
                 // The scan itself works on the root returned by ResolveRoot, not on the raw text
                 // of the rule.
                 plan = await Task.Run(() => Scanner.Scan(rule, root, progress, token));
+                // A change made as the scan was ending cancels it too: its plan is dropped below.
+                token.ThrowIfCancellationRequested();
                 ShowPlan();
             }
             catch (OperationCanceledException)
